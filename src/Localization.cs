@@ -6,6 +6,8 @@ using HarmonyLib;
 
 namespace ForsakenPowers
 {
+    public enum UiLanguage { Auto, Russian, English }
+
     /// <summary>
     /// Язык мода: настройка <c>General/Language</c>. Auto повторяет язык самой игры.
     /// </summary>

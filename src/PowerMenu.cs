@@ -9,6 +9,8 @@ using D = ForsakenPowers.UiStyle;
 
 namespace ForsakenPowers
 {
+    public enum MenuMode { None, Settings, Quick }
+
     // The whole in-game interface: a settings screen and a quick activation ring
     // opened by holding the ring key. On a server both show the host's settings
     // once they have been received.
