@@ -11,7 +11,8 @@ namespace UnityEngine
 
     public class Object
     {
-        public string name = "";
+        string _name = "";
+        public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags;
         internal bool destroyed;
 
@@ -94,6 +95,9 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+
+        /// <summary>As in Unity, a component's name is its game object's.</summary>
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
     }
 
     public class Behaviour : Component
