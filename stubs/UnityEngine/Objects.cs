@@ -3,6 +3,7 @@
 // engine does, and nothing else.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -183,7 +184,7 @@ namespace UnityEngine
 
         /// <summary>
         /// One frame: advances Time, runs Start and Update on every live behaviour, then OnGUI with
-        /// Layout, each queued input event, and Repaint.
+        /// each queued input event and Repaint, each after a Layout.
         /// </summary>
         public static void Frame(float dt = 1f / 60f)
         {
@@ -201,9 +202,10 @@ namespace UnityEngine
                 Call(b, "Update");
             }
 
-            var events = new List<Event> { new Event { type = EventType.Layout } };
-            events.AddRange(Queue);
-            events.Add(new Event { type = EventType.Repaint });
+            // As in Unity, a Layout event comes before each input event and before the Repaint.
+            var events = new List<Event>();
+            foreach (var e in Queue.Append(new Event { type = EventType.Repaint }))
+                events.AddRange(new[] { new Event { type = EventType.Layout }, e });
             Queue.Clear();
             Drawn.Clear();
             foreach (var e in events)
