@@ -20,11 +20,9 @@ namespace ForsakenPowers
         static readonly Color Gold = new Color(0.9f, 0.76f, 0.45f), Text = new Color(0.92f, 0.9f, 0.85f), Grey = new Color(0.65f, 0.63f, 0.6f);
         static readonly Dictionary<int, Texture2D[]> Wedges = new Dictionary<int, Texture2D[]>();
 
-        static bool Alive(Texture2D t) => t != null;
-
         public static void Ensure()
         {
-            if (Alive(Dim) && Alive(DimLight) && Alive(Disc) && Alive(Line) && Alive(Box) && Alive(BoxOn) && Title != null) return;
+            if (Dim != null && DimLight != null && Disc != null && Line != null && Box != null && BoxOn != null && Title != null) return;
             Dim = Solid(new Color(0f, 0f, 0f, 0.75f));
             DimLight = Solid(new Color(0f, 0f, 0f, 0.35f));
             Line = Solid(Gold);
@@ -85,7 +83,7 @@ namespace ForsakenPowers
         /// </summary>
         public static Texture2D[] GetWedges(int n)
         {
-            if (Wedges.TryGetValue(n, out var cached) && Alive(cached[0]) && Alive(cached[1]) && Alive(cached[2])) return cached;
+            if (Wedges.TryGetValue(n, out var cached) && cached[0] != null && cached[1] != null && cached[2] != null) return cached;
             float half = 180f / n;
             Func<float, float, Color> Wedge(Color c) => (u, v) =>
             {
