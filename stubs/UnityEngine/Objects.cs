@@ -146,23 +146,17 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Key or mouse button down (Mouse0..Mouse2); queues its GUI event.</summary>
-        public static void Press(KeyCode key)
-        {
-            Input.Held.Add(key);
-            Input.Down.Add(key);
-            Queue.Add(MouseButton(key) is int b
-                ? new Event { type = EventType.MouseDown, button = b }
-                : new Event { type = EventType.KeyDown, keyCode = key });
-        }
+        /// <summary>Key or mouse button (Mouse0..Mouse2) down or up; queues its GUI event.</summary>
+        public static void Press(KeyCode key) => Key(key, true);
+        public static void Release(KeyCode key) => Key(key, false);
 
-        public static void Release(KeyCode key)
+        static void Key(KeyCode key, bool down)
         {
-            Input.Held.Remove(key);
-            Input.Up.Add(key);
+            if (down) { Input.Held.Add(key); Input.Down.Add(key); }
+            else { Input.Held.Remove(key); Input.Up.Add(key); }
             Queue.Add(MouseButton(key) is int b
-                ? new Event { type = EventType.MouseUp, button = b }
-                : new Event { type = EventType.KeyUp, keyCode = key });
+                ? new Event { type = down ? EventType.MouseDown : EventType.MouseUp, button = b }
+                : new Event { type = down ? EventType.KeyDown : EventType.KeyUp, keyCode = key });
         }
 
         /// <summary>Moves the mouse to a GUI point (y down, on 1920x1080).</summary>
