@@ -178,8 +178,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var existing = _entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Section == section && e.Key == key);
-            if (existing != null) return existing;
             var entry = new ConfigEntry<T> { File = this, Section = section, Key = key, Description = description };
             entry.Load(Convert.ToString(defaultValue, CultureInfo.InvariantCulture));
             if (_read.TryGetValue(section + "/" + key, out string text)) entry.Load(text);

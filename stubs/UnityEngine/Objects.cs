@@ -125,8 +125,6 @@ namespace UnityEngine
         public static readonly List<(string Text, Rect Rect)> Drawn = new List<(string, Rect)>();
         internal static bool Recording;
 
-        public static Vector2 MousePosition => _mouse;
-
         internal static void Wake(MonoBehaviour b)
         {
             if (b.awoken) return;
