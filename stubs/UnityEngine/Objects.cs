@@ -169,7 +169,7 @@ namespace UnityEngine
         public static void Type(string text)
         {
             foreach (char ch in text)
-                Queue.Add(new Event { type = EventType.KeyDown, character = ch, keyCode = ch == '\b' ? KeyCode.Backspace : KeyCode.None });
+                Queue.Add(new Event { type = EventType.KeyDown, character = ch });
         }
 
         static int? MouseButton(KeyCode k) => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2 ? (int?)(k - KeyCode.Mouse0) : null;
@@ -189,7 +189,7 @@ namespace UnityEngine
 
             foreach (var b in Live.ToArray())
             {
-                if (b == null || !b.enabled || !b.awoken || !b.gameObject.activeSelf) continue;
+                if (!Runs(b)) continue;
                 if (!b.started) { b.started = true; Call(b, "Start"); }
                 Call(b, "Update");
             }
@@ -206,7 +206,7 @@ namespace UnityEngine
                 Recording = e.type == EventType.Repaint;
                 foreach (var b in Live.ToArray())
                 {
-                    if (b == null || !b.enabled || !b.awoken || !b.gameObject.activeSelf) continue;
+                    if (!Runs(b)) continue;
                     Event.current = e;
                     GUI.ResetState();
                     Call(b, "OnGUI");
@@ -216,6 +216,9 @@ namespace UnityEngine
             Input.Down.Clear();
             Input.Up.Clear();
         }
+
+        /// <summary>A live, enabled, awake behaviour of an active object.</summary>
+        static bool Runs(MonoBehaviour b) => b != null && b.enabled && b.awoken && b.gameObject.activeSelf;
 
         /// <summary>Destroys every object and clears input and time, for a fresh start.</summary>
         public static void Reset()
