@@ -5,7 +5,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using D = ForsakenPowers.UiStyle;
 
 namespace ForsakenPowers
 {
@@ -212,7 +211,7 @@ namespace ForsakenPowers
         void OnGUI()
         {
             if (Mode == MenuMode.None) return;
-            D.Ensure();
+            UiStyle.Ensure();
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
 
@@ -249,13 +248,13 @@ namespace ForsakenPowers
         const float Gap = 36f;
         const float HoldThreshold = 0.25f;
 
-        void DrawQuick(Event e, float vw, UnityEngine.Matrix4x4 baseM)
+        void DrawQuick(Event e, float vw, Matrix4x4 baseM)
         {
             var powers = Settings.Powers;
             int n = powers.Count;
             if (n == 0) return;
             float rIn = 135f;
-            UnityEngine.Vector2 c = new UnityEngine.Vector2(vw * 0.5f, 540f);
+            Vector2 c = new Vector2(vw * 0.5f, 540f);
             // The hover is recomputed on every event. The quick ring uses fixed radii of 135 to
             // 300.
             _hovered = SectorAt(e.mousePosition, c, rIn, 300f, n);
@@ -278,14 +277,14 @@ namespace ForsakenPowers
             else
             {
                 // Drawing is done only for events other than the clicks handled above.
-                GUI.DrawTexture(new Rect(0, 0, vw, VH), D.DimLight);
+                GUI.DrawTexture(new Rect(0, 0, vw, VH), UiStyle.DimLight);
                 DrawWheel(c, rIn, 300f, -1, baseM,
                     p => Settings.RequireDefeat && !Settings.IsDefeated(p),
                     p => Settings.RequireDefeat && !Settings.IsDefeated(p) ? UiLocalizer.T("не побеждён", "not defeated") : (p.Infinite ? UiLocalizer.T("бесконечно", "infinite") : Fmt(p.Duration)));
 
                 // The centre shows the hovered power, or else the one currently held.
                 float r0 = rIn - 10f;
-                GUI.DrawTexture(new Rect(c.x - r0, c.y - r0, r0 * 2f, r0 * 2f), D.Disc);
+                GUI.DrawTexture(new Rect(c.x - r0, c.y - r0, r0 * 2f, r0 * 2f), UiStyle.Disc);
                 var lp = Player.m_localPlayer;
                 PowerCfg shown = _hovered >= 0 ? powers[_hovered] : null;
                 if (shown == null && lp != null)
@@ -299,7 +298,7 @@ namespace ForsakenPowers
                     float icon = r0 * 0.62f;
                     UiStyle.DrawSprite(new Rect(c.x - icon * 0.5f, c.y - r0 * 0.78f, icon, icon),
                         se != null ? se.m_icon : null, Color.white);
-                    GUI.Label(new Rect(c.x - r0 * 0.85f, c.y - r0 * 0.12f, r0 * 1.7f, 30f), shown.DisplayName.ToUpperInvariant(), D.CenterName);
+                    GUI.Label(new Rect(c.x - r0 * 0.85f, c.y - r0 * 0.12f, r0 * 1.7f, 30f), shown.DisplayName.ToUpperInvariant(), UiStyle.CenterName);
                 }
                 if (lp != null)
                 {
@@ -307,15 +306,15 @@ namespace ForsakenPowers
                     string info = cd > 0f ? UiLocalizer.T("Откат: ", "Cooldown: ") + Fmt(cd) : UiLocalizer.T("<color=#99d173>Готово</color>", "<color=#99d173>Ready</color>");
                     if (shown != null && Plugin.ToggleOff.Value && Settings.IsActiveOnLocal(shown.Se))
                         info = UiLocalizer.T("<color=#e6c172>Активна — выбери, чтобы снять</color>", "<color=#e6c172>Active — select to remove</color>");
-                    GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.25f, r0 * 1.7f, 22f), info, D.CenterInfo);
+                    GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.25f, r0 * 1.7f, 22f), info, UiStyle.CenterInfo);
                     if (Settings.Multi)
-                        GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.25f + 22f, r0 * 1.7f, 22f), UiLocalizer.T("+ силы из комбо", "+ combo powers"), D.CenterInfo);
+                        GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.25f + 22f, r0 * 1.7f, 22f), UiLocalizer.T("+ силы из комбо", "+ combo powers"), UiStyle.CenterInfo);
                 }
-                GUI.Label(new Rect(0, c.y + 300f + 24f, vw, 24f), UiLocalizer.T("Отпусти клавишу на силе или кликни по ней   ·   ПКМ / Esc — отмена", "Release the key over a power or click it   ·   RMB / Esc — cancel"), D.CenterInfo);
+                GUI.Label(new Rect(0, c.y + 300f + 24f, vw, 24f), UiLocalizer.T("Отпусти клавишу на силе или кликни по ней   ·   ПКМ / Esc — отмена", "Release the key over a power or click it   ·   RMB / Esc — cancel"), UiStyle.CenterInfo);
             }
         }
 
-        void DrawSettings(Event e, float vw, UnityEngine.Matrix4x4 baseM)
+        void DrawSettings(Event e, float vw, Matrix4x4 baseM)
         {
             // Applied on Layout so the Layout and Repaint passes of one frame see
             // the same selection.
@@ -332,11 +331,11 @@ namespace ForsakenPowers
             // vw 1440 it is 264.
             float rOut = Mathf.Clamp((vw - 872f - 40f) * 0.5f, 210f, 300f);
             float rIn = rOut * 0.45f;
-            UnityEngine.Vector2 c = new UnityEngine.Vector2(vw * 0.5f, 570f);
+            Vector2 c = new Vector2(vw * 0.5f, 570f);
 
-            GUI.DrawTexture(new Rect(0, 0, vw, VH), D.Dim);
-            GUI.Label(new Rect(0, c.y - rOut - 90f, vw, 50f), UiLocalizer.T("СИЛЫ ПАВШИХ", "FORSAKEN POWERS"), D.Title);
-            GUI.DrawTexture(new Rect(vw * 0.5f - 160f, c.y - rOut - 38f, 320f, 2f), D.Line);
+            GUI.DrawTexture(new Rect(0, 0, vw, VH), UiStyle.Dim);
+            GUI.Label(new Rect(0, c.y - rOut - 90f, vw, 50f), UiLocalizer.T("СИЛЫ ПАВШИХ", "FORSAKEN POWERS"), UiStyle.Title);
+            GUI.DrawTexture(new Rect(vw * 0.5f - 160f, c.y - rOut - 38f, 320f, 2f), UiStyle.Line);
 
             _hovered = SectorAt(e.mousePosition, c, rIn, rOut, n);
             if (e.type == EventType.MouseDown && e.button == 0 && _hovered >= 0)
@@ -365,7 +364,7 @@ namespace ForsakenPowers
             float top = c.y - panelH * 0.5f;
             DrawGlobalPanel(new Rect(c.x - rOut - Gap - Side, top, Side, panelH));
             DrawPowerPanel(new Rect(c.x + rOut + Gap, top, Side, panelH), powers[_selected]);
-            GUI.Label(new Rect(0, c.y + rOut + 30f, vw, 24f), UiLocalizer.T("ЛКМ по сектору — выбрать босса   ·   Esc — закрыть", "LMB on a sector — select boss   ·   Esc — close"), D.CenterInfo);
+            GUI.Label(new Rect(0, c.y + rOut + 30f, vw, 24f), UiLocalizer.T("ЛКМ по сектору — выбрать босса   ·   Esc — закрыть", "LMB on a sector — select boss   ·   Esc — close"), UiStyle.CenterInfo);
         }
 
         int _selected;
@@ -382,8 +381,8 @@ namespace ForsakenPowers
             int n = powers.Count;
             // Callers return before this when n is 0, so the division is never by zero.
             float step = 360f / n;
-            Texture2D[] wedges = D.GetWedges(n);
-            var geo = new UnityEngine.Rect(c.x - rOut, c.y - rOut, rOut * 2f, rOut * 2f);
+            Texture2D[] wedges = UiStyle.GetWedges(n);
+            var geo = new Rect(c.x - rOut, c.y - rOut, rOut * 2f, rOut * 2f);
 
             for (int i = 0; i < n; i++)
             {
@@ -419,8 +418,8 @@ namespace ForsakenPowers
                            : new Color(1f, 0.9f, 0.7f, 0.95f);
                 UiStyle.DrawSprite(new Rect(pos.x - iconSize * 0.5f, pos.y - iconSize * 0.5f - 14f, iconSize, iconSize),
                     se != null ? se.m_icon : null, tint);
-                GUI.Label(new Rect(pos.x - 80f, pos.y + iconSize * 0.5f - 14f, 160f, 20f), p.DisplayName, D.SectorName);
-                GUI.Label(new Rect(pos.x - 80f, pos.y + iconSize * 0.5f + 4f, 160f, 20f), subLabel(p), D.SectorTime);
+                GUI.Label(new Rect(pos.x - 80f, pos.y + iconSize * 0.5f - 14f, 160f, 20f), p.DisplayName, UiStyle.SectorName);
+                GUI.Label(new Rect(pos.x - 80f, pos.y + iconSize * 0.5f + 4f, 160f, 20f), subLabel(p), UiStyle.SectorTime);
             }
         }
 
@@ -445,18 +444,18 @@ namespace ForsakenPowers
         void DrawCenter(PowerCfg p, Vector2 c, float rIn)
         {
             float r0 = rIn - 10f;
-            GUI.DrawTexture(new Rect(c.x - r0, c.y - r0, r0 * 2f, r0 * 2f), D.Disc);
+            GUI.DrawTexture(new Rect(c.x - r0, c.y - r0, r0 * 2f, r0 * 2f), UiStyle.Disc);
             StatusEffect se = p.Template;
             float icon = r0 * 0.62f;
             UiStyle.DrawSprite(new Rect(c.x - icon * 0.5f, c.y - r0 * 0.78f, icon, icon),
                 se != null ? se.m_icon : null, Color.white);
-            GUI.Label(new Rect(c.x - r0 * 0.85f, c.y - r0 * 0.12f, r0 * 1.7f, 30f), p.DisplayName.ToUpperInvariant(), D.CenterName);
+            GUI.Label(new Rect(c.x - r0 * 0.85f, c.y - r0 * 0.12f, r0 * 1.7f, 30f), p.DisplayName.ToUpperInvariant(), UiStyle.CenterName);
             string dur = p.Infinite ? UiLocalizer.T("бесконечно", "infinite") : Fmt(p.Duration);
-            GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.2f, r0 * 1.7f, 22f), UiLocalizer.T("Длительность: ", "Duration: ") + dur, D.CenterInfo);
-            GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.2f + 22f, r0 * 1.7f, 22f), UiLocalizer.T("Откат: ", "Cooldown: ") + Fmt(p.Cooldown), D.CenterInfo);
+            GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.2f, r0 * 1.7f, 22f), UiLocalizer.T("Длительность: ", "Duration: ") + dur, UiStyle.CenterInfo);
+            GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.2f + 22f, r0 * 1.7f, 22f), UiLocalizer.T("Откат: ", "Cooldown: ") + Fmt(p.Cooldown), UiStyle.CenterInfo);
             if (se == null)
                 GUI.Label(new Rect(c.x - r0 * 0.85f, c.y + r0 * 0.2f + 46f, r0 * 1.7f, 22f),
-                    UiLocalizer.T("<color=#d96b52>нет в игре</color>", "<color=#d96b52>not in game</color>"), D.CenterInfo);
+                    UiLocalizer.T("<color=#d96b52>нет в игре</color>", "<color=#d96b52>not in game</color>"), UiStyle.CenterInfo);
         }
 
         // --- Panels ---
@@ -625,9 +624,8 @@ namespace ForsakenPowers
         static void LangButton(string text, UiLanguage lang, float width)
         {
             bool on = UiLocalizer.Setting.Value == lang;
-            var now = on ? UiStyle.ButtonOn : UiStyle.Button;
             // Clicking the language that is already active changes and saves nothing.
-            if (GUILayout.Button(text, now, GUILayout.Width(width), GUILayout.Height(28)) && !on)
+            if (GUILayout.Button(text, on ? UiStyle.ButtonOn : UiStyle.Button, GUILayout.Width(width), GUILayout.Height(28)) && !on)
             {
                 UiLocalizer.Setting.Value = lang;
                 Plugin.Cfg.Save();
@@ -637,7 +635,7 @@ namespace ForsakenPowers
         static void Separator()
         {
             Rect r = GUILayoutUtility.GetRect(10, 8, GUILayout.ExpandWidth(true));
-            GUI.DrawTexture(new Rect(r.x, r.y + 3, r.width, 1), D.Line);
+            GUI.DrawTexture(new Rect(r.x, r.y + 3, r.width, 1), UiStyle.Line);
         }
 
         static bool Toggle(string text, ref bool value)
@@ -646,7 +644,7 @@ namespace ForsakenPowers
             Rect box = new Rect(r.x, r.y + 4, 22, 22);
             Color prev = GUI.color;
             if (!GUI.enabled) GUI.color = new Color(1, 1, 1, 0.4f);
-            GUI.DrawTexture(box, value ? D.BoxOn : D.Box);
+            GUI.DrawTexture(box, value ? UiStyle.BoxOn : UiStyle.Box);
             GUI.Label(new Rect(r.x + 32, r.y, r.width - 32, r.height), text, UiStyle.Label);
             GUI.color = prev;
             // An invisible button covers the whole row, so the label is clickable too. IMGUI
