@@ -329,8 +329,8 @@ namespace ForsakenPowers
             // The ring gets what width remains after the two side panels (2 × (400 + 36) = 872)
             // and a 40 margin, halved and then clamped. At vw 1920 this is 504, clamped to 300. At
             // vw 1440 it is 264.
-            float rOut = Mathf.Clamp((vw - 872f - 40f) * 0.5f, 210f, 300f);
-            float rIn = rOut * 0.45f;
+            float rOut = Mathf.Clamp((vw - 2f * (Side + Gap) - 40f) * 0.5f, 210f, 300f);
+            float rIn = rOut * UiStyle.Inner;
             Vector2 c = new Vector2(vw * 0.5f, 570f);
 
             GUI.DrawTexture(new Rect(0, 0, vw, VH), UiStyle.Dim);

@@ -14,7 +14,7 @@ namespace ForsakenPowers
             Button, ButtonOn, Slider, SliderThumb, FieldStyle, PanelStyle;
 
         /// <summary>Inner radius of both rings as a share of the outer one.</summary>
-        const float Inner = 0.45f;
+        public const float Inner = 0.45f;
         const int WedgeSize = 256;
 
         static readonly Color Gold = new Color(0.9f, 0.76f, 0.45f), Text = new Color(0.92f, 0.9f, 0.85f), Grey = new Color(0.65f, 0.63f, 0.6f);
