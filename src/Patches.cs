@@ -191,7 +191,7 @@ namespace ForsakenPowers
             /// Declared-only lookups, so both the Humanoid method and a Player override get the
             /// prefix; whichever is absent is skipped.
             /// </summary>
-            private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
             {
                 var h = AccessTools.DeclaredMethod(typeof(Humanoid), "StartAttack");
                 if (h != null) yield return h;
@@ -238,31 +238,27 @@ namespace ForsakenPowers
             /// <summary>
             /// Reused between calls and cleared at the start of each.
             /// </summary>
-            private static readonly List<StatusEffect> Gp = new List<StatusEffect>();
+            private static readonly List<StatusEffect> OtherPowers = new List<StatusEffect>();
 
             private static void Postfix(SEMan __instance, StatusEffect __result)
             {
                 if (__result == null || !__result.name.StartsWith("GP_")) return;
                 // At least 1, so the new power always fits.
                 int max = Mathf.Max(1, Settings.EffectiveCap);
-                Gp.Clear();
+                OtherPowers.Clear();
                 foreach (var e in __instance.GetStatusEffects())
-                    if (e != null && e != __result && e.name.StartsWith("GP_")) Gp.Add(e);
+                    if (e != null && e != __result && e.name.StartsWith("GP_")) OtherPowers.Add(e);
                 // Counts the new power too. With a cap of 2 and three other GP_ powers active,
                 // excess is 3 + 1 - 2 = 2 and the two oldest are removed.
-                int excess = Gp.Count + 1 - max;
+                int excess = OtherPowers.Count + 1 - max;
                 if (excess <= 0) return;
                 // Порядок GetStatusEffects — не порядок добавления, поэтому сортируем: сначала
                 // самые старые, то есть с наибольшим истекшим временем.
-                Gp.Sort((x, y) => TimeRef(y).CompareTo(TimeRef(x)));
-                for (int i = 0; i < excess && i < Gp.Count; i++)
-                    __instance.RemoveStatusEffect(Gp[i].NameHash(), true); // true = тихо, иначе чат заспамит
+                OtherPowers.Sort((x, y) => TimeRef(y).CompareTo(TimeRef(x)));
+                for (int i = 0; i < excess && i < OtherPowers.Count; i++)
+                    __instance.RemoveStatusEffect(OtherPowers[i].NameHash(), true); // true = тихо, иначе чат заспамит
             }
         }
-
-
-
-
 
         [HarmonyPatch(typeof(ZInput), "GetMouseDelta")]
         private static class ZInput_GetMouseDelta
@@ -273,7 +269,6 @@ namespace ForsakenPowers
                 if (PowerMenu.QuickOpen) __result = Vector2.zero;
             }
         }
-
 
         [HarmonyPatch(typeof(Player), "TakeInput")]
         private static class Player_TakeInput
