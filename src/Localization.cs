@@ -101,7 +101,7 @@ namespace ForsakenPowers
                 // Иконка зашита в DLL как ресурс — так мод остаётся одним файлом и работает и в
                 // r2modman (он может выкинуть icon.png из папки при установке), и для ModHub.
                 byte[] bytes = null;
-                using (System.IO.Stream s = System.Reflection.Assembly.GetExecutingAssembly()
+                using (System.IO.Stream s = Assembly.GetExecutingAssembly()
                     .GetManifestResourceStream("ForsakenPowers.icon.png"))
                 {
                     if (s != null)
@@ -220,7 +220,7 @@ namespace ForsakenPowers
         /// <summary>
         /// A string parameter with such a name gets IconPath instead of a text value.
         /// </summary>
-        private static bool IsIconName(System.Reflection.ParameterInfo p)
+        private static bool IsIconName(ParameterInfo p)
         {
             string n = (p.Name ?? "").ToLowerInvariant();
             return p.ParameterType == typeof(string) && (n.Contains("icon") || n.Contains("image") || n.Contains("png"));
@@ -231,7 +231,7 @@ namespace ForsakenPowers
         /// position, then "". The counter counts every string parameter, so with (string a, string
         /// b, Action c) a gets guid and b gets title.
         /// </summary>
-        private static object[] BuildArgs(System.Reflection.ParameterInfo[] ps, string guid, string title, string desc, Action open)
+        private static object[] BuildArgs(ParameterInfo[] ps, string guid, string title, string desc, Action open)
         {
             var args = new object[ps.Length];
             int str = 0;
@@ -250,8 +250,8 @@ namespace ForsakenPowers
                     { args[i] = _iconTex; continue; }
                 // Only Plugin and BaseUnityPlugin qualify; object or MonoBehaviour parameters fall
                 // through to the rules below.
-                if (t.IsAssignableFrom(typeof(Plugin)))
-                    if (typeof(BepInEx.BaseUnityPlugin).IsAssignableFrom(t)) { args[i] = Plugin.Instance; continue; }
+                if (t.IsAssignableFrom(typeof(Plugin)) && typeof(BepInEx.BaseUnityPlugin).IsAssignableFrom(t))
+                    { args[i] = Plugin.Instance; continue; }
                 if (t == typeof(BepInEx.PluginInfo)) { args[i] = Plugin.Instance.Info; continue; }
 
                 if (t == typeof(string))
