@@ -207,16 +207,13 @@ namespace ForsakenPowers
 
         // ---------- Активация ----------
 
-        static readonly AccessTools.FieldRef<Player, StatusEffect> GuardianSe =
-            AccessTools.FieldRefAccess<Player, StatusEffect>("m_guardianSE");
-        static readonly AccessTools.FieldRef<Player, float> GuardianCd =
-            AccessTools.FieldRefAccess<Player, float>("m_guardianPowerCooldown");
-
         /// <summary>The player's selected power.</summary>
-        public static StatusEffect GuardianSeRef(Player p) => GuardianSe(p);
+        public static readonly AccessTools.FieldRef<Player, StatusEffect> GuardianSeRef =
+            AccessTools.FieldRefAccess<Player, StatusEffect>("m_guardianSE");
 
         /// <summary>The player's own cooldown field: a write through it reaches the player.</summary>
-        public static ref float GuardianCooldown(Player p) => ref GuardianCd(p);
+        public static readonly AccessTools.FieldRef<Player, float> GuardianCooldown =
+            AccessTools.FieldRefAccess<Player, float>("m_guardianPowerCooldown");
 
         /// <summary>
         /// The power itself, plus, with Multi, every other power in combo that the game has and
