@@ -182,7 +182,6 @@ namespace ForsakenPowers
                 _radius.Value = Radius;
                 SaveDue();
             }
-            Apply();
         }
 
         static void SaveDue()

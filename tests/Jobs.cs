@@ -217,8 +217,9 @@ public class Jobs
     {
         Start(false, "--defeated", "gdking,bonemass");
         Settings.Multi = true;
-        Settings.Find("GP_Bonemass").Cooldown = 1500f;
-        Settings.CommitGlobal();
+        PowerCfg bonemass = Settings.Find("GP_Bonemass");
+        bonemass.Cooldown = 1500f;
+        Settings.Commit(bonemass);
         Run("key F");
         string[] group = { "GP_Eikthyr", "GP_TheElder", "GP_Bonemass" };
         Assert.All(group, se => Assert.True(Has(Local, se) && Has(Ally, se) && !Has(Program.Players[2], se)));
