@@ -182,7 +182,6 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = dt;
-            Time.time += dt;
             Time.unscaledTime += dt;
             Input.Delta = _mouse - _lastMouse;
             _lastMouse = _mouse;
@@ -232,7 +231,7 @@ namespace UnityEngine
             Input.Up.Clear();
             _mouse = _lastMouse = Input.Delta = Vector2.zero;
             Time.frameCount = 0;
-            Time.time = Time.unscaledTime = 0f;
+            Time.unscaledTime = 0f;
             GUIUtility.keyboardControl = 0;
         }
     }
